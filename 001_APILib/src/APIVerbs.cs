@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Threading.Tasks;
+
+namespace APILib
+{
+    /// <summary>
+    /// One shared HttpClient serves every request, so changes to its default headers affect all
+    /// later calls.
+    /// </summary>
+    public class APIVerbs
+    {
+        static readonly HttpClient client = new HttpClient();
+
+        public static void SetHeaders()
+        {
+            // Clearing first keeps repeated calls from adding a second username or apikey value.
+            client.DefaultRequestHeaders.Clear();
+            client.DefaultRequestHeaders.Add("username", APIInit.login);
+            client.DefaultRequestHeaders.Add("apikey", APIInit.apiKey);
+
+            client.Timeout.Add(new TimeSpan(0, 0, 5));
+        }
+
+        /// <summary>
+        /// Returns the response body whatever the status. On an exception it returns text starting
+        /// "Post Exception", which callers can only tell apart from a body by its content.
+        /// </summary>
+        public static async Task<String> DoPostAsync(String route, Dictionary<String, String> postData)
+        {
+            try
+            {
+                SetHeaders();
+                var result = new FormUrlEncodedContent(postData);
+
+                HttpResponseMessage response = await client.PostAsync(APIInit.apiAddress + route, result);
+
+                string responseString = await response.Content.ReadAsStringAsync();
+                return responseString;
+            }
+            catch (Exception z)
+            {
+                return "Post Exception " + z.Message + " - " + z.StackTrace;
+            }
+
+        }
+
+        /// <summary>
+        /// Callers cannot await this. The response is discarded, and errors only reach the console.
+        /// </summary>
+        public static async void DoPutAsync(String route, Dictionary<String, String> postData)
+        {
+            try
+            {
+                SetHeaders();
+                var result = new FormUrlEncodedContent(postData);
+                await client.PutAsync(APIInit.apiAddress + route, result);
+            }
+            catch (Exception x)
+            {
+                Console.WriteLine("Error when trying to send put : " + x.Message);
+                Console.WriteLine("API ADDRESS : " + APIInit.apiAddress);
+            }
+
+        }
+
+        public static async Task<HttpResponseMessage> DoGetAsync(String route)
+        {
+            // Removing the default headers means requests sent from here carry no username or
+            // apikey set by an earlier SetHeaders call.
+            client.DefaultRequestHeaders.Clear();
+            client.Timeout.Add(new TimeSpan(0, 0, 5));
+
+            HttpResponseMessage response = await client.GetAsync(APIInit.apiAddress + route);
+
+            return response;
+        }
+
+
+    }
+}
