@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using APILib;
 
@@ -14,6 +15,10 @@ namespace FileListenerCrossLib.Objects
     {
         public string route { get; set; }
 
+        // APIVerbs sets the credentials on one shared client before each post: two posts at once
+        // would send them twice.
+        private static readonly SemaphoreSlim onePostAtATime = new SemaphoreSlim(1);
+
         protected override async Task<bool> HandleFile(string file)
         {
             Dictionary<String, String> form = new Dictionary<String, String>
@@ -21,7 +26,9 @@ namespace FileListenerCrossLib.Objects
                 { "fileName", Path.GetFileName(file) },
                 { "content", Convert.ToBase64String(File.ReadAllBytes(file)) }
             };
+            await onePostAtATime.WaitAsync();
             string answer = await APIVerbs.DoPostAsync(route, form);
+            onePostAtATime.Release();
             Console.WriteLine("Sent " + file + " - " + answer);
             return !answer.StartsWith("Post Exception");
         }
