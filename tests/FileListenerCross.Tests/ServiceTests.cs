@@ -42,7 +42,7 @@ namespace FileListenerCross.Tests
             }
             using (var service = s.Start("FileListenerCross.dll", Servers.NewUrl(), output, config + ".missing"))
             {
-                Assert.Contains("Could not find file", output.ToString());
+                Assert.True(Servers.WaitFor(() => output.ToString().Contains("Could not find file")));
                 service.Kill(true);
             }
         }
