@@ -1,17 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace APILib
 {
     /// <summary>
     /// One shared HttpClient serves every request, so changes to its default headers affect all
-    /// later calls.
+    /// later calls. Requests therefore go one at a time.
     /// </summary>
     public class APIVerbs
     {
         static readonly HttpClient client = new HttpClient();
+        static readonly SemaphoreSlim oneRequestAtATime = new SemaphoreSlim(1);
 
         public static void SetHeaders()
         {
@@ -29,6 +31,7 @@ namespace APILib
         /// </summary>
         public static async Task<String> DoPostAsync(String route, Dictionary<String, String> postData)
         {
+            await oneRequestAtATime.WaitAsync();
             try
             {
                 SetHeaders();
@@ -43,6 +46,10 @@ namespace APILib
             {
                 return "Post Exception " + z.Message + " - " + z.StackTrace;
             }
+            finally
+            {
+                oneRequestAtATime.Release();
+            }
 
         }
 
@@ -51,6 +58,7 @@ namespace APILib
         /// </summary>
         public static async void DoPutAsync(String route, Dictionary<String, String> postData)
         {
+            await oneRequestAtATime.WaitAsync();
             try
             {
                 SetHeaders();
@@ -62,19 +70,31 @@ namespace APILib
                 Console.WriteLine("Error when trying to send put : " + x.Message);
                 Console.WriteLine("API ADDRESS : " + APIInit.apiAddress);
             }
+            finally
+            {
+                oneRequestAtATime.Release();
+            }
 
         }
 
         public static async Task<HttpResponseMessage> DoGetAsync(String route)
         {
-            // Removing the default headers means requests sent from here carry no username or
-            // apikey set by an earlier SetHeaders call.
-            client.DefaultRequestHeaders.Clear();
-            client.Timeout.Add(new TimeSpan(0, 0, 5));
+            await oneRequestAtATime.WaitAsync();
+            try
+            {
+                // Removing the default headers means requests sent from here carry no username or
+                // apikey set by an earlier SetHeaders call.
+                client.DefaultRequestHeaders.Clear();
+                client.Timeout.Add(new TimeSpan(0, 0, 5));
 
-            HttpResponseMessage response = await client.GetAsync(APIInit.apiAddress + route);
+                HttpResponseMessage response = await client.GetAsync(APIInit.apiAddress + route);
 
-            return response;
+                return response;
+            }
+            finally
+            {
+                oneRequestAtATime.Release();
+            }
         }
 
 

@@ -45,6 +45,18 @@ namespace FileListenerCross.Tests
                 Assert.True(Servers.WaitFor(() => output.ToString().Contains("Could not find file")));
                 service.Kill(true);
             }
+            string copies = s.NewFolder();
+            File.WriteAllText(config, JsonSerializer.Serialize(new
+            {
+                GlobalOptions = new { delayFirstRead = 300 },
+                DownloadListenerClassList = new[] { new { _id = "only-downloads", path = folder, destination = copies } }
+            }));
+            using (var service = s.Start("FileListenerCross.dll", Servers.NewUrl(), output, config))
+            {
+                File.WriteAllText(Path.Combine(folder, "only.txt"), "copied");
+                Assert.True(Servers.WaitFor(() => File.Exists(Path.Combine(copies, "only.txt"))));
+                service.Kill(true);
+            }
         }
 
         [Fact]

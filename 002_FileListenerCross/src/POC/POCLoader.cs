@@ -29,13 +29,13 @@ namespace FileListenerCross.POC
                 LoadConfig lc = JsonConvert.DeserializeObject<LoadConfig>(config);
                 if (lc == null)
                 {
-                    Console.WriteLine("Config could not be loaded! File content used + ", config);
+                    Console.WriteLine("Config could not be loaded! File content used " + config);
                     return;
                 }
 
                 if(lc.GlobalOptions == null)
                 {
-                    Console.WriteLine("Config did not contain GlobalOptions! File content used + ", config);
+                    Console.WriteLine("Config did not contain GlobalOptions! File content used " + config);
                     return;
                 }
 

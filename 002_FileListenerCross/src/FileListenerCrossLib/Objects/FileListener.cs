@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using System.Threading.Tasks;
 using APILib;
 
@@ -15,10 +14,6 @@ namespace FileListenerCrossLib.Objects
     {
         public string route { get; set; }
 
-        // APIVerbs sets the credentials on one shared client before each post: two posts at once
-        // would send them twice.
-        private static readonly SemaphoreSlim onePostAtATime = new SemaphoreSlim(1);
-
         protected override async Task<bool> HandleFile(string file)
         {
             Dictionary<String, String> form = new Dictionary<String, String>
@@ -26,9 +21,7 @@ namespace FileListenerCrossLib.Objects
                 { "fileName", Path.GetFileName(file) },
                 { "content", Convert.ToBase64String(File.ReadAllBytes(file)) }
             };
-            await onePostAtATime.WaitAsync();
             string answer = await APIVerbs.DoPostAsync(route, form);
-            onePostAtATime.Release();
             Console.WriteLine("Sent " + file + " - " + answer);
             return !answer.StartsWith("Post Exception");
         }
