@@ -17,7 +17,7 @@ var json = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxed
 object logLock = new object();
 
 app.MapGet("/apiAuths", (string service) =>
-    File.Exists(Path.Combine(data, service + ".json")) ? Results.Ok() : Results.StatusCode(403));
+    File.Exists(Path.Combine(data, service + ".json")) ? Results.Ok() : Results.StatusCode(StatusCodes.Status403Forbidden));
 
 app.MapGet("/apiConfig", (string service) =>
 {

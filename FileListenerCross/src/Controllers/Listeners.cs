@@ -41,7 +41,7 @@ namespace FileListenerCross.Controllers
             Console.WriteLine("Enter Create FileListener");
             bool success = fl.CreateWatcher();
             lf.Add(fl);
-            HttpContext.Response.StatusCode = success ? 201 : 500;
+            HttpContext.Response.StatusCode = success ? StatusCodes.Status201Created : StatusCodes.Status500InternalServerError;
             Console.WriteLine("Created FileListener " + success.ToString());
             return "FileListenerSet-up " + fl._id;
         }
@@ -53,7 +53,7 @@ namespace FileListenerCross.Controllers
             FileListener oldFileListener = lf.Find(x => x._id == fl._id);
             if (!lf.Contains(oldFileListener))
             {
-                HttpContext.Response.StatusCode = 500;
+                HttpContext.Response.StatusCode = StatusCodes.Status500InternalServerError;
                 return "The element you are trying to modify did not exist in the list !";
             }
             oldFileListener.StopWatcher();
@@ -67,7 +67,7 @@ namespace FileListenerCross.Controllers
                 }
             }
             bool success = oldFileListener.CreateWatcher();
-            HttpContext.Response.StatusCode = success ? 201 : 500;
+            HttpContext.Response.StatusCode = success ? StatusCodes.Status201Created : StatusCodes.Status500InternalServerError;
             Console.WriteLine("Patched FileListener " + success.ToString());
             return "FileListener Patched";
         }
@@ -96,7 +96,7 @@ namespace FileListenerCross.Controllers
             bool success = dlc.CreateWatcher();
             ldlc.Add(dlc);
             Console.WriteLine("Created downloadlistener " + success.ToString());
-            HttpContext.Response.StatusCode = success ? 201 : 500;
+            HttpContext.Response.StatusCode = success ? StatusCodes.Status201Created : StatusCodes.Status500InternalServerError;
             return "Download Listener set up " + success.ToString();
 
         }
@@ -108,7 +108,7 @@ namespace FileListenerCross.Controllers
             DownloadListenerClass oldDownloadListener = ldlc.Find(x => x._id == dlc._id);
             if (!ldlc.Contains(oldDownloadListener))
             {
-                HttpContext.Response.StatusCode = 500;
+                HttpContext.Response.StatusCode = StatusCodes.Status500InternalServerError;
                 return "The element you are trying to modify did not exist in the list !";
             }
             oldDownloadListener.StopWatcher();
@@ -121,7 +121,7 @@ namespace FileListenerCross.Controllers
 
             }
             bool success = oldDownloadListener.CreateWatcher();
-            HttpContext.Response.StatusCode = success ? 200 : 500;
+            HttpContext.Response.StatusCode = success ? StatusCodes.Status200OK : StatusCodes.Status500InternalServerError;
             Console.WriteLine("Patched Listener" + success.ToString());
             return "DownloadListener Patched" + success.ToString();
         }
