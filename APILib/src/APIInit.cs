@@ -29,7 +29,7 @@ namespace APILib
 
                 // The service name is appended to the query string exactly as given, without
                 // encoding.
-                HttpResponseMessage response = await APIVerbs.DoGetAsync(AUTHROUTE + "?service=" + service + "");
+                HttpResponseMessage response = await APIVerbs.DoGetAsync(AUTHROUTE + "?service=" + service);
 
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
@@ -56,8 +56,7 @@ namespace APILib
             {
                 Console.WriteLine("Asking auths to Ellisetting - " + apiAddress + CONFIGROUTE + "?service=" + service);
 
-                HttpResponseMessage response = await APIVerbs.DoGetAsync(CONFIGROUTE + "?service=" + service);
-                return response;
+                return await APIVerbs.DoGetAsync(CONFIGROUTE + "?service=" + service);
             }
             catch (Exception z)
             {

@@ -39,8 +39,7 @@ namespace APILib
 
                 HttpResponseMessage response = await client.PostAsync(APIInit.apiAddress + route, result);
 
-                string responseString = await response.Content.ReadAsStringAsync();
-                return responseString;
+                return await response.Content.ReadAsStringAsync();
             }
             catch (Exception z)
             {
@@ -87,9 +86,7 @@ namespace APILib
                 client.DefaultRequestHeaders.Clear();
                 client.Timeout.Add(new TimeSpan(0, 0, 5));
 
-                HttpResponseMessage response = await client.GetAsync(APIInit.apiAddress + route);
-
-                return response;
+                return await client.GetAsync(APIInit.apiAddress + route);
             }
             finally
             {

@@ -72,12 +72,10 @@ namespace FileListenerCross.POC
 
         private static string GetDataFromConfigFile(string path)
         {
-            string output;
             using (StreamReader sr = new StreamReader(File.OpenRead(path)))
             {
-                output = sr.ReadToEnd();
+                return sr.ReadToEnd();
             }
-            return output;
         }
     }
 }
